@@ -141,15 +141,15 @@ END";
     }
 
     /// <summary>
-    /// Removes every entry of the application whose OriginalId is in originalIds. The filter does
-    /// not use originalType. An empty list removes nothing.
+    /// Removes every entry of the application and originalType whose OriginalId is in
+    /// originalIds. An empty list removes nothing.
     /// </summary>
     public async Task DeleteByOriginalAsync(Guid applicationId, string originalType, IEnumerable<string> originalIds)
     {
         // The rows are loaded untracked and then attached as Deleted by RemoveRange. The whole set
         // is then deleted in a single SaveChangesAsync.
         var oldItems = _dbContext.AclItemEntities.AsNoTracking()
-            .Where(x => x.ApplicationId == applicationId && originalIds.Contains(x.OriginalId));
+            .Where(x => x.ApplicationId == applicationId && x.OriginalType == originalType && originalIds.Contains(x.OriginalId));
 
         _dbContext.AclItemEntities.RemoveRange(oldItems);
         await _dbContext.SaveChangesAsync();

@@ -349,10 +349,9 @@ public class MetaClassRepository : IMetaClassRepository
         var searchFields = new[] { "Code", "FriendlyName", "Description" };
         for (int i = 0; i < keywords.Count(); i++)
         {
-            // The parameter names restart at @ListTextSearch0 on every call, and TryAdd keeps the
-            // first value. So when Name, FullTextSearch and ListTextSearch are all set, the later
-            // filters reuse the earlier keyword values.
-            var param = $"@ListTextSearch{i}";
+            // Numbered by the parameters already added, so each keyword of every call gets its own
+            // parameter, even when Name, FullTextSearch and ListTextSearch are all set.
+            var param = $"@ListTextSearch{conditionParameters.Count}";
             searchExpression +=
                 $" OR{searchFields.BuildContainsQueryString(param)}";
             conditionParameters.TryAdd(param, keywords.ElementAt(i));
