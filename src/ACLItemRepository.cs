@@ -102,7 +102,7 @@ FROM [{ACLItemEntityTableName}]
 WHERE 
     [{nameof(x.Id)}] = @Id AND
     [{nameof(x.ApplicationId)}] = @ApplicationId AND
-    [{nameof(x.OriginalType)}] = @OriginalType;
+    ([{nameof(x.OriginalType)}] = @OriginalType OR ([{nameof(x.OriginalType)}] IS NULL AND @OriginalType IS NULL));
 
 END
 ELSE
@@ -126,12 +126,12 @@ BEGIN
     WHERE 
         [{nameof(x.Id)}] = @Id AND
         [{nameof(x.ApplicationId)}] = @ApplicationId AND
-        [{nameof(x.OriginalType)}] = @OriginalType;
+        ([{nameof(x.OriginalType)}] = @OriginalType OR ([{nameof(x.OriginalType)}] IS NULL AND @OriginalType IS NULL));
 END";
 
             // QueryFirstAsync throws if the SELECT in the chosen branch returns no row. Both
-            // branches also filter on OriginalType, so the item's OriginalType has to equal the
-            // stored value for a row to come back.
+            // branches also filter on OriginalType, where a null OriginalType matches a null
+            // stored value, so the row just written always comes back.
             var update = await connection.QueryFirstAsync<ACLItemEntity>(sql, dicPara);
 
             updates.Add(update);

@@ -190,7 +190,7 @@ FROM [{MetadataEntityTableName}]
 WHERE 
     [{nameof(metadataEntity.Id)}] = @Id AND
     [{nameof(metadataEntity.ApplicationId)}] = @ApplicationId AND
-    [{nameof(metadataEntity.OriginalType)}] = @OriginalType
+    ([{nameof(metadataEntity.OriginalType)}] = @OriginalType OR ([{nameof(metadataEntity.OriginalType)}] IS NULL AND @OriginalType IS NULL))
 
 END
 ELSE
@@ -238,9 +238,8 @@ BEGIN
 END";
             
             // QueryFirstAsync throws when the SELECT returns no row. The insert branch filters on
-            // OriginalType as well, so a new row whose OriginalType differs from the parameter,
-            // for example null, makes this call throw after the row has been inserted. The update
-            // branch reads back by Id and ApplicationId only.
+            // OriginalType as well, where a null OriginalType matches a null stored value, so the
+            // new row always comes back. The update branch reads back by Id and ApplicationId only.
             var update = await connection.QueryFirstAsync<MetadataEntity>(sql, dicPara);
 
             updates.Add(update);

@@ -4,7 +4,7 @@ namespace GALREVAN.Metadata.Tests;
 
 public class ACLItemRepositoryTests
 {
-    private static ACLItemEntity Item(Guid applicationId, string originalId, string originalType, string accessType = "read") =>
+    private static ACLItemEntity Item(Guid applicationId, string originalId, string? originalType, string accessType = "read") =>
         new() { Id = Guid.NewGuid(), ApplicationId = applicationId, OriginalId = originalId, OriginalType = originalType, AccessType = accessType };
 
     private static string[] Stored(Database db) =>
@@ -32,7 +32,7 @@ public class ACLItemRepositoryTests
     public async Task CreateOrUpdateAsync_inserts_then_updates_in_input_order_under_the_given_application()
     {
         using var db = new Database();
-        var items = new[] { Item(Guid.NewGuid(), "doc-2", "document"), Item(Guid.NewGuid(), "doc-1", "document") };
+        var items = new[] { Item(Guid.NewGuid(), "doc-2", "document"), Item(Guid.NewGuid(), "doc-1", null) };
 
         var inserted = (await db.AclItems().CreateOrUpdateAsync(db.ApplicationId, items)).ToList();
         Assert.Equal(items.Select(x => x.Id), inserted.Select(x => x.Id));
@@ -43,7 +43,7 @@ public class ACLItemRepositoryTests
         var updated = (await db.AclItems().CreateOrUpdateAsync(db.ApplicationId, items)).ToList();
         Assert.Equal(["write", "read"], updated.Select(x => x.AccessType));
         Assert.Equal([null, "sales"], updated.Select(x => x.ObjectCode));
-        Assert.Equal(["app document doc-1 read", "app document doc-2 write"], Stored(db));
+        Assert.Equal(["app  doc-1 read", "app document doc-2 write"], Stored(db));
     }
 
     [Fact]

@@ -37,5 +37,9 @@ public class MetadataRepositoryTests
         Assert.Equal(("final", 3), (updated.StringValue, updated.SortOrder));
         var stored = db.Context().MetadataEntities.Single();
         Assert.Equal((entity.Id, "final"), (stored.Id, stored.StringValue));
+
+        var untyped = Entity(db.ApplicationId, false, "untyped");
+        untyped.OriginalType = null;
+        Assert.Equal("untyped", (await db.Metadata().SaveAsync(db.ApplicationId, new[] { untyped })).Single().StringValue);
     }
 }
