@@ -54,8 +54,8 @@ public class MetaClassRepository : IMetaClassRepository
     /// <returns>MetaClass list</returns>
     public virtual async Task<IEnumerable<MetaClass>> ListAllWithoutCacheAsync(Guid applicationId)
     {
-        var cmd = _dataContext.Database.GetDbConnection();
-        return await cmd.QueryAsync<MetaClass>("ListAllMetaClasses", new
+        var connection = _dataContext.Database.GetDbConnection();
+        return await connection.QueryAsync<MetaClass>("ListAllMetaClasses", new
         {
             ApplicationId = applicationId
         }, commandType: CommandType.StoredProcedure);
@@ -87,10 +87,10 @@ public class MetaClassRepository : IMetaClassRepository
         // If the entity has no mapped table name, an empty string is passed on to the paging
         // query.
         var metaDataTableName = MetaClassTableName ?? "";
-        var cmd = _dataContext.Database.GetDbConnection();
+        var connection = _dataContext.Database.GetDbConnection();
         // Only Id and ApplicationId come back from the paged query; full rows are then taken from
         // the cached list by id, so one page costs one SQL round trip plus an in-memory lookup.
-        var paged = await cmd.GetPagedAsync<MetaClassIdObject>(
+        var paged = await connection.GetPagedAsync<MetaClassIdObject>(
             metaDataTableName,
             "Id, ApplicationId",
             queryExpression,
