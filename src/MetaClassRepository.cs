@@ -279,7 +279,7 @@ public class MetaClassRepository : IMetaClassRepository
     {
         // All values go in as SQL parameters. Only the fixed column names are put straight into
         // the SQL text.
-        var queryExpression = $"[ApplicationId]=@ApplicationId ";
+        var queryExpression = "[ApplicationId]=@ApplicationId ";
         conditionParameters.TryAdd("@ApplicationId", applicationId);
         queryExpression += " AND [IsDeleted]=0 ";
 
@@ -306,7 +306,7 @@ public class MetaClassRepository : IMetaClassRepository
             // The leading comma is dropped by [1..]. For example, three codes give "AND ([Code] IN
             // (@Code0,@Code1,@Code2))". The Any() check above keeps the string from being empty
             // here.
-            queryExpression += $" {"AND ([Code] IN ("+ sqlAndArr[1..]+"))"}";
+            queryExpression += " AND ([Code] IN (" + sqlAndArr[1..] + "))";
         }
 
         if (!string.IsNullOrEmpty(queryModel.Name))
@@ -335,7 +335,7 @@ public class MetaClassRepository : IMetaClassRepository
                 sqlCondition += $",@ListId{i}";
                 conditionParameters.TryAdd($"@ListId{i}", queryModel.ListId.ElementAt(i));
             }
-            queryExpression += $" AND ({"[Id]"} IN (" + sqlCondition[1..] + ")) ";
+            queryExpression += " AND ([Id] IN (" + sqlCondition[1..] + ")) ";
         }
 
         return queryExpression;
