@@ -164,12 +164,12 @@ END";
     {
         // Only OriginalIds present in the input are replaced. Entries for other source objects are
         // left alone.
-        var nodeIds = aclItems.Select(x => x.OriginalId).Distinct();
+        var originalIds = aclItems.Select(x => x.OriginalId).Distinct();
 
         // The query runs when RemoveRange enumerates it, so the tracked old rows are marked
         // Deleted before the new ones are added.
         var oldItems = _dbContext.AclItemEntities
-            .Where(x => nodeIds.Contains(x.OriginalId) && 
+            .Where(x => originalIds.Contains(x.OriginalId) && 
                         (x.OriginalType == originalType) && 
                         (x.ApplicationId == applicationId));
 

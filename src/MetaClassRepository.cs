@@ -297,16 +297,16 @@ public class MetaClassRepository : IMetaClassRepository
 
         if (queryModel.Codes != null && queryModel.Codes.Any())
         {
-            var sqlAndArr = string.Empty;
+            var sqlCondition = string.Empty;
             for (int i = 0; i < queryModel.Codes.Count(); i++)
             {
-                sqlAndArr += $",@Code{i}";
+                sqlCondition += $",@Code{i}";
                 conditionParameters.TryAdd($"@Code{i}", queryModel.Codes.ElementAt(i));
             }
             // The leading comma is dropped by [1..]. For example, three codes give "AND ([Code] IN
             // (@Code0,@Code1,@Code2))". The Any() check above keeps the string from being empty
             // here.
-            queryExpression += " AND ([Code] IN (" + sqlAndArr[1..] + "))";
+            queryExpression += " AND ([Code] IN (" + sqlCondition[1..] + "))";
         }
 
         if (!string.IsNullOrEmpty(queryModel.Name))
